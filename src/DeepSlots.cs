@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
@@ -641,6 +642,41 @@ namespace DeepSlots
                 // the removal rule.
                 if (used > 0 && Plugin.Protect.Value) line += "\n$deep_noremove";
                 __result += Localization.instance.Localize(line);
+            }
+        }
+
+        // The Trophy chest hangs on an item stand, whose own Interact and hover would answer the player:
+        // for a stand whose Container is a box, E opens the chest and Shift + E shows the next kind of
+        // trophy it holds on the plaque. Only the stand's look changes; the trophy stays in the chest.
+        [HarmonyPatch(typeof(ItemStand), "Interact")]
+        static class StandInteract
+        {
+            static bool Prefix(ItemStand __instance, Humanoid user, bool hold, bool alt, ref bool __result)
+            {
+                var container = __instance.GetComponent<Container>();
+                if (container == null || !Cells.Is(container.m_inventory)) return true;
+                if (!alt) { __result = container.Interact(user, hold, alt); return false; }
+                var width = container.m_inventory.GetWidth();
+                var kinds = container.m_inventory.m_inventory.Where(i => i.m_dropPrefab != null)
+                    .OrderBy(i => i.m_gridPos.y * width + i.m_gridPos.x).Select(i => i.m_dropPrefab.name).Distinct().ToList();
+                __result = !hold && kinds.Count > 0;
+                if (!__result) return false;
+                var next = kinds[(kinds.IndexOf(__instance.m_visualName) + 1) % kinds.Count];
+                var item = container.m_inventory.m_inventory.First(i => i.m_dropPrefab != null && i.m_dropPrefab.name == next);
+                __instance.SetVisualItem(next, item.m_variant, item.m_quality);
+                return false;
+            }
+        }
+
+        [HarmonyPatch(typeof(ItemStand), "GetHoverText")]
+        static class StandHover
+        {
+            static bool Prefix(ItemStand __instance, ref string __result)
+            {
+                var container = __instance.GetComponent<Container>();
+                if (container == null || !Cells.Is(container.m_inventory)) return true;
+                __result = container.GetHoverText() + Localization.instance.Localize("\n[Shift + E] $deep_show");
+                return false;
             }
         }
 
