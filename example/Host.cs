@@ -46,7 +46,7 @@ public static class Host
         assets.SetActive(false);
         var type = typeof(ItemDrop.ItemData.ItemType);
         var items = new[] { "Hammer:Tool:1", "Wood:Material:50", "Stone:Material:50", "Resin:Material:50", "Coins:Misc:999", "SwordBronze:OneHandedWeapon:1",
-            "TrophyNeck:Trophy:20", "TrophyModBeast:Trophy:20", "TrophyDeer:Trophy:20", "TrophyGreydwarf:Trophy:20", "TrophyBoar:Trophy:20" }
+            "TrophyNeck:Trophy:20", "TrophyModBeast:Trophy:20", "TrophyDeer:Trophy:20", "TrophyGreydwarf:Trophy:20", "TrophyBlob:Trophy:20", "TrophyBoar:Trophy:20", "TrophySkeleton:Trophy:20" }
             .Select(s => s.Split(':')).Select(s => Item(s[0], (ItemDrop.ItemData.ItemType)Enum.Parse(type, s[1]), int.Parse(s[2]))).ToList();
         var table = Asset("HammerPieceTable").AddComponent<PieceTable>();
         items[0].GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;

@@ -1,6 +1,4 @@
-// Stand-in for UnityEngine's object model (Object, GameObject, Component, Transform, MonoBehaviour),
-// its math types, Time and Random: a plain replacement that lets the plug-in run outside the engine.
-// Only what src, the game's stand-in and the example call.
+// Stand-in for UnityEngine's object model (Object, GameObject, Component, Transform, MonoBehaviour), math, Time and Random.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -18,29 +16,29 @@ namespace UnityEngine
             bool an = (object)a == null || a.destroyed, bn = (object)b == null || b.destroyed;
             return an || bn ? an && bn : ReferenceEquals(a, b);
         }
-        public static bool operator !=(Object a, Object b) { return !(a == b); }
-        public static implicit operator bool(Object o) { return o != null; }
-        public override bool Equals(object other) { return base.Equals(other); }
-        public override int GetHashCode() { return base.GetHashCode(); }
+        public static bool operator !=(Object a, Object b) => !(a == b);
+        public static implicit operator bool(Object o) => o != null;
+        public override bool Equals(object other) => base.Equals(other);
+        public override int GetHashCode() => base.GetHashCode();
 
-        public static T Instantiate<T>(T original) where T : Object { return Instantiate(original, null, false); }
+        internal const BindingFlags Declared = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+
+        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             T made = Instantiate(original, null, false);
-            GameObject go = made as GameObject ?? (made as Component)?.gameObject;
+            var go = made as GameObject ?? (made as Component)?.gameObject;
             if (go != null) { go.transform.position = position; go.transform.rotation = rotation; }
             return made;
         }
 
-        /// <summary>Clones the whole hierarchy with its components; references inside it point to the
-        /// clone. Awake runs on the clone's components when it is active in its hierarchy.</summary>
+        // Clones the hierarchy (references inside point to the clone) and wakes it when active.
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
-            GameObject source = original as GameObject ?? (original as Component)?.gameObject;
-            if (source == null) throw new ArgumentException("nothing to clone");
+            var source = original as GameObject ?? (original as Component).gameObject;
             var map = new Dictionary<Object, Object>();
-            GameObject copy = CloneTree(source, map);
-            foreach (Object o in map.Values) if (o is Component c) Remap(c, map);
+            var copy = CloneTree(source, map);
+            foreach (var o in map.Values) if (o is Component c) Remap(c, map);
             copy.name = source.name + "(Clone)";
             copy.transform.SetParent(parent, worldPositionStays);
             copy.WakeAll();
@@ -49,25 +47,25 @@ namespace UnityEngine
 
         static GameObject CloneTree(GameObject source, Dictionary<Object, Object> map)
         {
-            var copy = new GameObject(source.name, false) { activeSelf = source.activeSelf };
+            var copy = new GameObject(source.name) { activeSelf = source.activeSelf };
             map[source] = copy;
-            foreach (Component c in source.components)
+            foreach (var c in source.components)
             {
-                Component made = c is Transform ? copy.transform : (Component)c.MemberwiseClone();
+                var made = c is Transform ? copy.transform : (Component)c.MemberwiseClone();
                 made.gameObject = copy;
                 made.awoken = false;
                 if (!(c is Transform)) copy.components.Add(made);
-                else ((Transform)made).CopyPlacement((Transform)c);
+                else { copy.transform.localPosition = c.transform.localPosition; copy.transform.localRotation = c.transform.localRotation; }
                 map[c] = made;
             }
-            foreach (Transform child in source.transform.children) CloneTree(child.gameObject, map).transform.SetParent(copy.transform, false);
+            foreach (var child in source.transform.children) CloneTree(child.gameObject, map).transform.SetParent(copy.transform, false);
             return copy;
         }
 
         static void Remap(Component c, Dictionary<Object, Object> map)
         {
             for (Type t = c.GetType(); t != typeof(Component); t = t.BaseType)
-                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                foreach (var f in t.GetFields(Declared))
                     if (typeof(Object).IsAssignableFrom(f.FieldType) && f.GetValue(c) is Object o && map.TryGetValue(o, out Object to))
                         f.SetValue(c, to);
         }
@@ -80,7 +78,7 @@ namespace UnityEngine
             go.transform.SetParent(null, false);
             go.MarkDestroyed();
         }
-        public static void DestroyImmediate(Object o) { Destroy(o); }
+        public static void DestroyImmediate(Object o) => Destroy(o);
         public static void DontDestroyOnLoad(Object o) { }
     }
 
@@ -90,25 +88,19 @@ namespace UnityEngine
         public readonly Transform transform;
         public bool activeSelf = true;
 
-        public GameObject() : this("New Game Object") { }
-        public GameObject(string name) : this(name, true) { }
-        internal GameObject(string name, bool dummy)
+        public GameObject(string name)
         {
             this.name = name;
             transform = new Transform { gameObject = this };
             components.Add(transform);
         }
 
-        public GameObject gameObject => this;
         public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
-        public void SetActive(bool value)
-        {
-            activeSelf = value;
-            WakeAll();
-        }
+        public void SetActive(bool value) { activeSelf = value; WakeAll(); }
 
-        public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+
         public Component AddComponent(Type type)
         {
             var c = (Component)Activator.CreateInstance(type, true);
@@ -118,43 +110,38 @@ namespace UnityEngine
             return c;
         }
 
-        public T GetComponent<T>() { foreach (Component c in components) if (c is T t) return t; return default; }
-        public T[] GetComponents<T>() { var found = new List<T>(); foreach (Component c in components) if (c is T t) found.Add(t); return found.ToArray(); }
-        public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
+        public T GetComponent<T>() { foreach (var c in components) if (c is T t) return t; return default; }
+        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive)
         {
             if (!includeInactive && !activeInHierarchy) return default;
-            T own = GetComponent<T>();
-            if (own != null) return own;
-            foreach (Transform child in transform.children)
-            {
-                T found = child.gameObject.GetComponentInChildren<T>(includeInactive);
-                if (found != null) return found;
-            }
+            if (GetComponent<T>() is T own) return own;
+            foreach (var child in transform.children)
+                if (child.gameObject.GetComponentInChildren<T>(includeInactive) is T found) return found;
             return default;
+
         }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var found = new List<T>();
             if (!includeInactive && !activeInHierarchy) return found.ToArray();
-            found.AddRange(GetComponents<T>());
-            foreach (Transform child in transform.children) found.AddRange(child.gameObject.GetComponentsInChildren<T>(includeInactive));
+            foreach (var c in components) if (c is T t) found.Add(t);
+            foreach (var child in transform.children) found.AddRange(child.gameObject.GetComponentsInChildren<T>(includeInactive));
             return found.ToArray();
         }
 
-        /// <summary>Awake for every component not yet awake, when the object is active in its hierarchy.</summary>
         internal void WakeAll()
         {
             if (!activeInHierarchy) return;
-            foreach (Component c in components.ToArray()) if (!c.awoken) c.Wake();
-            foreach (Transform child in transform.children.ToArray()) child.gameObject.WakeAll();
+            foreach (var c in components.ToArray()) if (!c.awoken) c.Wake();
+            foreach (var child in transform.children.ToArray()) child.gameObject.WakeAll();
         }
 
         internal void MarkDestroyed()
         {
             destroyed = true;
-            foreach (Component c in components) c.destroyed = true;
-            foreach (Transform child in transform.children) child.gameObject.MarkDestroyed();
+            foreach (var c in components) c.destroyed = true;
+            foreach (var child in transform.children) child.gameObject.MarkDestroyed();
         }
     }
 
@@ -165,18 +152,17 @@ namespace UnityEngine
 
         public Transform transform => gameObject.transform;
         public new string name { get => gameObject.name; set => gameObject.name = value; }
-        public T GetComponent<T>() { return gameObject.GetComponent<T>(); }
-        public T GetComponentInChildren<T>() { return gameObject.GetComponentInChildren<T>(false); }
-        public T GetComponentInChildren<T>(bool includeInactive) { return gameObject.GetComponentInChildren<T>(includeInactive); }
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return gameObject.GetComponentsInChildren<T>(includeInactive); }
+        public T GetComponent<T>() => gameObject.GetComponent<T>();
+        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>(false);
+        public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
 
-        /// <summary>Calls the component's own Awake, public or not, once, as the engine does.</summary>
         internal void Wake()
         {
             awoken = true;
             for (Type t = GetType(); t != null && t != typeof(Component); t = t.BaseType)
             {
-                MethodInfo awake = t.GetMethod("Awake", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                var awake = t.GetMethod("Awake", Declared, null, Type.EmptyTypes, null);
                 if (awake == null) continue;
                 try { awake.Invoke(this, null); }
                 catch (TargetInvocationException e) { throw e.InnerException; }
@@ -185,26 +171,20 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component
-    {
-        public bool enabled = true;
-    }
+    public class Behaviour : Component { public bool enabled = true; }
 
     public class MonoBehaviour : Behaviour
     {
         static readonly List<IEnumerator> running = new List<IEnumerator>();
 
-        /// <summary>Runs the coroutine up to its first yield now; Time.Frame runs the rest, a step a frame.</summary>
+        // Runs to the first yield now; Time.Frame runs one more step a frame.
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine.MoveNext()) running.Add(routine);
             return new Coroutine();
         }
 
-        internal static void StepCoroutines()
-        {
-            foreach (IEnumerator r in running.ToArray()) if (!r.MoveNext()) running.Remove(r);
-        }
+        internal static void StepCoroutines() { foreach (var r in running.ToArray()) if (!r.MoveNext()) running.Remove(r); }
 
         internal static int Running => running.Count;
     }
@@ -217,7 +197,6 @@ namespace UnityEngine
         public Transform parent;
         public Vector3 localPosition;
         public Quaternion localRotation = Quaternion.identity;
-        public Vector3 localScale = new Vector3(1f, 1f, 1f);
 
         public Vector3 position
         {
@@ -225,10 +204,7 @@ namespace UnityEngine
             set => localPosition = parent == null ? value : value - parent.position;
         }
         public Quaternion rotation { get => localRotation; set => localRotation = value; }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) { return children[index]; }
 
-        public void SetParent(Transform to) { SetParent(to, true); }
         public void SetParent(Transform to, bool worldPositionStays)
         {
             Vector3 world = position;
@@ -238,29 +214,16 @@ namespace UnityEngine
             if (worldPositionStays) position = world;
         }
 
-        internal void CopyPlacement(Transform from)
-        {
-            localPosition = from.localPosition; localRotation = from.localRotation; localScale = from.localScale;
-        }
     }
 
     public sealed class RectTransform : Transform { }
 
-    /// <summary>Seconds since the start; Frame stands for the engine's frame loop.</summary>
     public static class Time
     {
         public static float time;
-        public static float deltaTime = 0.02f;
 
-        /// <summary>One frame: time moves on and every running coroutine takes one step.</summary>
-        public static void Frame(float seconds = 0.02f)
-        {
-            deltaTime = seconds;
-            time += seconds;
-            MonoBehaviour.StepCoroutines();
-        }
+        public static void Frame(float seconds = 0.02f) { time += seconds; MonoBehaviour.StepCoroutines(); }
 
-        /// <summary>Frames until no coroutine runs any more; how many it took.</summary>
         public static int RunCoroutines(int most = 10000)
         {
             int frames = 0;
@@ -272,30 +235,20 @@ namespace UnityEngine
     public static class Random
     {
         static readonly System.Random rng = new System.Random(1);
-        public static int Range(int min, int max) { return max <= min ? min : rng.Next(min, max); }
-        public static float Range(float min, float max) { return min + (float)rng.NextDouble() * (max - min); }
+        public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);
+        public static float Range(float min, float max) => min + (float)rng.NextDouble() * (max - min);
         public static Vector3 insideUnitSphere
         {
-            get
-            {
-                Vector3 v;
-                do v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f);
-                return v;
-            }
+            get { Vector3 v; do v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f); return v; }
         }
     }
 
     public static class Mathf
     {
-        public static float Max(float a, float b) { return a > b ? a : b; }
-        public static float Min(float a, float b) { return a < b ? a : b; }
-        public static int Max(int a, int b) { return a > b ? a : b; }
-        public static int Min(int a, int b) { return a < b ? a : b; }
-        public static float Clamp01(float v) { return v < 0f ? 0f : v > 1f ? 1f : v; }
-        public static int Clamp(int v, int min, int max) { return v < min ? min : v > max ? max : v; }
-        public static float Clamp(float v, float min, float max) { return v < min ? min : v > max ? max : v; }
-        public static int FloorToInt(float v) { return (int)Math.Floor(v); }
-        public static int RoundToInt(float v) { return (int)Math.Round(v); }
+        public static float Max(float a, float b) => a > b ? a : b;
+        public static float Clamp01(float v) => v < 0f ? 0f : v > 1f ? 1f : v;
+        public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
+        public static int FloorToInt(float v) => (int)Math.Floor(v);
     }
 
     public struct Vector2
@@ -312,11 +265,9 @@ namespace UnityEngine
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 up => new Vector3(0f, 1f, 0f);
         public float sqrMagnitude => x * x + y * y + z * z;
-        public static Vector3 operator +(Vector3 a, Vector3 b) { return new Vector3(a.x + b.x, a.y + b.y, a.z + b.z); }
-        public static Vector3 operator -(Vector3 a, Vector3 b) { return new Vector3(a.x - b.x, a.y - b.y, a.z - b.z); }
-        public static Vector3 operator *(Vector3 a, float d) { return new Vector3(a.x * d, a.y * d, a.z * d); }
-        public static float Distance(Vector3 a, Vector3 b) { return (float)Math.Sqrt((a - b).sqrMagnitude); }
-        public override string ToString() { return "(" + x + ", " + y + ", " + z + ")"; }
+        public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
+        public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
+        public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
     }
 
     public struct Quaternion
@@ -325,7 +276,6 @@ namespace UnityEngine
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
 
-        /// <summary>Rotation by Euler angles in degrees, applied z, x, then y, as the engine does.</summary>
         public static Quaternion Euler(float x, float y, float z)
         {
             double r = Math.PI / 360.0;
@@ -338,9 +288,6 @@ namespace UnityEngine
 
 namespace TMPro
 {
-    /// <summary>Stand-in for TextMeshPro's text: what it shows.</summary>
-    public class TMP_Text : UnityEngine.Behaviour
-    {
-        public string text = "";
-    }
+    public class TMP_Text : UnityEngine.Behaviour { public string text = ""; }
 }
+

@@ -1,5 +1,4 @@
-// Stand-in for ValheimUnified, another plug-in: its registry of per-inventory stack limits, which other
-// plug-ins fill through StackLimits.Register.
+// Stand-in for ValheimUnified, another plug-in: its registry of per-inventory stack limits.
 using System;
 using System.Collections.Generic;
 
@@ -7,20 +6,17 @@ namespace ValheimUnified
 {
     public static class StackLimits
     {
-        // Each owner's limit: how many of an item one cell of an inventory may hold (0: no say).
-        public static readonly Dictionary<string, Func<Inventory, ItemDrop.ItemData, int>> Limits =
-            new Dictionary<string, Func<Inventory, ItemDrop.ItemData, int>>();
+        // Each owner's limit: how many of an item one cell may hold (0: no say).
+        public static readonly Dictionary<string, Func<Inventory, ItemDrop.ItemData, int>> Limits = new Dictionary<string, Func<Inventory, ItemDrop.ItemData, int>>();
 
-        public static void Register(string owner, Func<Inventory, ItemDrop.ItemData, int> limit)
-        {
-            Limits[owner] = limit;
-        }
+        public static void Register(string owner, Func<Inventory, ItemDrop.ItemData, int> limit) => Limits[owner] = limit;
 
-        // The largest answer of the registered limits; 0 when none has a say.
+        // The largest answer of the registered limits.
         public static int Limit(Inventory inventory, ItemDrop.ItemData item)
+
         {
             int most = 0;
-            foreach (Func<Inventory, ItemDrop.ItemData, int> limit in Limits.Values)
+            foreach (var limit in Limits.Values)
                 most = Math.Max(most, limit(inventory, item));
             return most;
         }
