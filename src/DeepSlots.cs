@@ -658,12 +658,11 @@ namespace DeepSlots
                 if (!alt) { __result = container.Interact(user, hold, alt); return false; }
                 var width = container.m_inventory.GetWidth();
                 var kinds = container.m_inventory.m_inventory.Where(i => i.m_dropPrefab != null)
-                    .OrderBy(i => i.m_gridPos.y * width + i.m_gridPos.x).Select(i => i.m_dropPrefab.name).Distinct().ToList();
+                    .OrderBy(i => i.m_gridPos.y * width + i.m_gridPos.x).GroupBy(i => i.m_dropPrefab.name).Select(g => g.First()).ToList();
                 __result = !hold && kinds.Count > 0;
                 if (!__result) return false;
-                var next = kinds[(kinds.IndexOf(__instance.m_visualName) + 1) % kinds.Count];
-                var item = container.m_inventory.m_inventory.First(i => i.m_dropPrefab != null && i.m_dropPrefab.name == next);
-                __instance.SetVisualItem(next, item.m_variant, item.m_quality);
+                var next = kinds[(kinds.FindIndex(i => i.m_dropPrefab.name == __instance.m_visualName) + 1) % kinds.Count];
+                __instance.SetVisualItem(next.m_dropPrefab.name, next.m_variant, next.m_quality);
                 return false;
             }
         }
