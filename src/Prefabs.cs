@@ -89,7 +89,7 @@ namespace DeepSlots
             foreach (string name in names)
             {
                 GameObject go = scenePrefabs[name];
-                Kind copy = new Kind { Id = "deep_copy_" + name, Source = name, Copy = true, SourcePiece = go.GetComponent<Piece>() };
+                Kind copy = new Kind { Id = Kinds.CopyPrefix + name, Source = name, Copy = true, SourcePiece = go.GetComponent<Piece>() };
                 copy.Rules.AnyItem = true;            // a copy takes any item
                 Kinds.Copies.Add(copy);
             }
@@ -258,7 +258,7 @@ namespace DeepSlots
                 // Blit may leave another target active, and ReadPixels reads from the active one.
                 RenderTexture.active = target;
                 Texture2D img = new Texture2D(IconSize, IconSize, TextureFormat.RGBA32, false) { name = "deep_icon_" + icon.name, wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Bilinear };
-                img.ReadPixels(new Rect(0, 0, 128, 128), 0, 0, false);
+                img.ReadPixels(new Rect(0, 0, IconSize, IconSize), 0, 0, false);
                 Color32[] px = img.GetPixels32(); byte[] raw = new byte[px.Length * 4];
                 // GetPixels32 gives the bottom row first, so SlotBadge is called with bottomUp =
                 // true.
@@ -269,7 +269,7 @@ namespace DeepSlots
                 // back later.
                 img.SetPixels32(px); img.Apply(false, true);
                 // scaled so the sprite keeps the size of the original
-                Sprite made = Sprite.Create(img, new Rect(0, 0, 128, 128), new Vector2(0.5f, 0.5f), icon.pixelsPerUnit * 128f / Mathf.Max(1f, rc.width));
+                Sprite made = Sprite.Create(img, new Rect(0, 0, IconSize, IconSize), new Vector2(0.5f, 0.5f), icon.pixelsPerUnit * IconSize / Mathf.Max(1f, rc.width));
                 made.name = img.name;
                 badged[icon] = made; ours.Add(made);
                 return made;
