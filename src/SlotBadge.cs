@@ -57,10 +57,10 @@ namespace DeepSlots
                 // Border is 1 up to line − 0.5 px inside the edge, 0.5 at a depth of line, and 0
                 // deeper than line + 0.5 px.
                 float border = Clamp01(sd + line + 0.5f);
-                float grox = (py - (cy - half)) / s;
-                // Lighter at the top of the plate (grox 0, +18/+16/+12) and the base fill at its
+                float fromTop = (py - (cy - half)) / s;
+                // Lighter at the top of the plate (fromTop 0, +18/+16/+12) and the base fill at its
                 // bottom. The largest value, 0x16 + 18, fits a byte.
-                var fr = (byte)(Fill[0] + 18 * (1 - grox)); var fg = (byte)(Fill[1] + 16 * (1 - grox)); var fb = (byte)(Fill[2] + 12 * (1 - grox));
+                var fr = (byte)(Fill[0] + 18 * (1 - fromTop)); var fg = (byte)(Fill[1] + 16 * (1 - fromTop)); var fb = (byte)(Fill[2] + 12 * (1 - fromTop));
                 Blend(rgba, at, fr, fg, fb, 0.95f * inside);
                 if (border > 0) Blend(rgba, at, Frame[0], Frame[1], Frame[2], border * inside);
                 // Pixels fully on the frame skip the loop, so the loop never covers the frame.
@@ -71,8 +71,8 @@ namespace DeepSlots
                 // The halo reaches 1.6 px beyond the stroke's edge.
                 float ao = Clamp01(stroke + 1.6f - depth + 0.5f) * 0.8f;
                 if (ao > 0) Blend(rgba, at, 0, 0, 0, ao * (1f - border));
-                float line2 = Clamp01(stroke - depth + 0.5f);
-                if (line2 > 0) Blend(rgba, at, Sign[0], Sign[1], Sign[2], line2 * (1f - border));
+                float onLoop = Clamp01(stroke - depth + 0.5f);
+                if (onLoop > 0) Blend(rgba, at, Sign[0], Sign[1], Sign[2], onLoop * (1f - border));
             }
         }
 
