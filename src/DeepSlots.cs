@@ -314,8 +314,7 @@ namespace DeepSlots
             {
                 var inv = __instance.m_inventory;
                 if (!Cells.Is(inv)) return true;
-                var nview = __instance.m_nview;
-                var zdo = nview?.GetZDO();
+                var zdo = __instance.m_nview?.GetZDO();
                 if (zdo == null) return false;
                 var pkg = new ZPackage();
                 // The stacks are clamped only for the game's own Save and put back in the finally,
@@ -356,11 +355,10 @@ namespace DeepSlots
                 __state.Loading = false;
                 // A failed load leaves the inventory as it was and applies no counts.
                 if (!__result) return;
-                var nview = __instance.m_nview;
-                var zdo = nview?.GetZDO();
+                var zdo = __instance.m_nview?.GetZDO();
                 if (zdo == null) return;
                 // The exact counts: a chest saved without them keeps the clamped stacks.
-                var lost = Cells.ApplyCounts(__instance.m_inventory, zdo.GetByteArray(Hooks.CountsKey));
+                var lost = Cells.ApplyCounts(__instance.m_inventory, zdo.GetByteArray(CountsKey));
                 if (lost != 0) Plugin.Warn(__instance.name + ": " + lost + " saved counts did not match an item");
                 Cells.Normalize(__instance.m_inventory, __state);
             }
@@ -720,10 +718,9 @@ namespace DeepSlots
             {
                 var inventory = __instance.m_inventory;
                 if (!Cells.Is(inventory)) return true;
-                var nview = __instance.m_nview;
                 // Only the owner empties and spills the chest; the others skip the game's handling
                 // too, so each item is dropped once.
-                if (!nview.IsOwner()) return false;
+                if (!__instance.m_nview.IsOwner()) return false;
                 var items = new List<ItemDrop.ItemData>();
                 // The items are cloned before RemoveAll, so the list to spill survives the
                 // inventory being cleared.
