@@ -110,14 +110,12 @@ public class ChestTests
     [Fact]
     public void Exact_counts_survive_a_reload_and_a_narrower_grid()
     {
-        Host.World();
-        var placed = Host.Place("deep_woodstore");
-        Time.Frame();
-        var store = placed.GetComponent<Container>().m_inventory;
+        var chest = Woodstore();
+        var store = chest.m_inventory;
         store.AddItem(Host.Give("Wood", 5000), new Vector2i(7, 0));
         store.AddItem(Host.Give("Stone", 3000), new Vector2i(5, 2));
         Game.Setting("Woodstore", "Columns").BoxedValue = 5;
-        var again = Host.Reload(placed).GetComponent<Container>().m_inventory;
+        var again = Host.Reload(chest.gameObject).GetComponent<Container>().m_inventory;
         Assert.Equal(5, again.GetWidth());
         Assert.Equal(5000, again.CountItems("$item_wood"));
         Assert.Equal(3000, again.CountItems("$item_stone"));

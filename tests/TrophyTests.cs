@@ -22,9 +22,7 @@ public class TrophyTests
     public void Trophy_chest_keeps_each_kind_in_its_cell()
     {
         Host.World();
-        var placed = Host.Place("deep_trophychest");
-        Time.Frame(1f);
-        var container = placed.GetComponent<Container>();
+        var container = Game.Place("deep_trophychest");
         var chest = container.m_inventory;
         Assert.Equal(8, chest.GetWidth());
         Assert.Equal(1, chest.GetHeight());
@@ -36,8 +34,7 @@ public class TrophyTests
         Assert.Equal(3, chest.CountItems("$item_trophydeer"));
 
         Game.Setting("TrophyChest", "Columns").BoxedValue = 6;
-        placed = Host.Reload(placed);
-        container = placed.GetComponent<Container>();
+        container = Host.Reload(container.gameObject).GetComponent<Container>();
         chest = container.m_inventory;
         Assert.Equal(2, chest.GetHeight());
         Assert.Equal("TrophyDeer(1, 0) TrophyModBeast(0, 1)", Cells(chest));
@@ -60,10 +57,8 @@ public class TrophyTests
     public void Trophy_stand_opens_with_E_and_shows_trophies_with_shift()
     {
         Host.World();
-        var placed = Host.Place("deep_trophychest");
-        Time.Frame(1f);
-        var stand = placed.GetComponent<ItemStand>();
-        var chest = placed.GetComponent<Container>();
+        var chest = Game.Place("deep_trophychest");
+        var stand = chest.GetComponent<ItemStand>();
         var player = Player.m_localPlayer;
         Assert.False(stand.Interact(player, false, true));
         Assert.Equal("", stand.m_visualName);
