@@ -10,15 +10,5 @@ namespace ValheimUnified
         public static readonly Dictionary<string, Func<Inventory, ItemDrop.ItemData, int>> Limits = new Dictionary<string, Func<Inventory, ItemDrop.ItemData, int>>();
 
         public static void Register(string owner, Func<Inventory, ItemDrop.ItemData, int> limit) => Limits[owner] = limit;
-
-        // The largest answer of the registered limits.
-        public static int Limit(Inventory inventory, ItemDrop.ItemData item)
-
-        {
-            int most = 0;
-            foreach (var limit in Limits.Values)
-                most = Math.Max(most, limit(inventory, item));
-            return most;
-        }
     }
 }
